@@ -118,7 +118,7 @@ public sealed class BackendTests : IDisposable
         await InstallOwn(backend, Phone, "com.example.kept", "7");
         await InstallOwn(backend, Phone, "com.example.removed", "8");
         await InstallOwn(backend, "other-iphone", "com.example.elsewhere", "9");
-        File.WriteAllText(phone, File.ReadAllText(phone).Split("}, {")[0] + "}]");
+        File.WriteAllText(phone, "[{\"CFBundleIdentifier\": \"com.example.kept\", \"CFBundleVersion\": \"7\"}]");
         var status = await new Backend().MyAppsStatus(Phone);
         Assert.Contains("com.example.kept\nНа iPhone: сборка 7", status);
         Assert.Contains("com.example.removed\nПри проверке не найдено на iPhone", status);
