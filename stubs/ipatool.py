@@ -67,11 +67,11 @@ def download(args):
         with open(args.output, "wb") as f:
             f.write(b"PK\x03\x04 partial")
         fail("download interrupted: read tcp: connection reset by peer")
-    info = {"CFBundleIdentifier": app["bundleID"], "CFBundleVersion": app["build"],
+    bundle = {"CFBundleIdentifier": app["bundleID"], "CFBundleVersion": app["build"],
             "CFBundleShortVersionString": app["version"], "CFBundleDisplayName": app["name"]}
     metadata = {"itemId": int(args.app_id), "bundleDisplayName": app["name"], "softwareVersionBundleId": app["bundleID"]}
     with zipfile.ZipFile(args.output, "w", zipfile.ZIP_DEFLATED) as ipa:
-        ipa.writestr(f"Payload/{app['name']}.app/Info.plist", plistlib.dumps(info, fmt=plistlib.FMT_BINARY))
+        ipa.writestr(f"Payload/{app['name']}.app/Info.plist", plistlib.dumps(bundle, fmt=plistlib.FMT_BINARY))
         ipa.writestr("iTunesMetadata.plist", plistlib.dumps(metadata))
     reply(output=args.output, success=True)
 
