@@ -68,7 +68,7 @@ def download(args):
             f.write(b"PK\x03\x04 partial")
         fail("download interrupted: read tcp: connection reset by peer")
     bundle = {"CFBundleIdentifier": app["bundleID"], "CFBundleVersion": app["build"],
-            "CFBundleShortVersionString": app["version"], "CFBundleDisplayName": app["name"]}
+              "CFBundleShortVersionString": app["version"], "CFBundleDisplayName": app["name"]}
     metadata = {"itemId": int(args.app_id), "bundleDisplayName": app["name"], "softwareVersionBundleId": app["bundleID"]}
     with zipfile.ZipFile(args.output, "w", zipfile.ZIP_DEFLATED) as ipa:
         ipa.writestr(f"Payload/{app['name']}.app/Info.plist", plistlib.dumps(bundle, fmt=plistlib.FMT_BINARY))
