@@ -167,13 +167,13 @@ public sealed class Backend
                 catch (ToolFailure failure) when (failure.Retryable && attempt == 0) { File.Delete(temporary); File.Delete(temporary + ".tmp"); }
             token.ThrowIfCancellationRequested();
             Checks.RequireIdentity(await Metadata(temporary), id);
-            string note;
+            string digest;
             using (var f = File.OpenRead(temporary))
-                note = Convert.ToHexString(await SHA256.HashDataAsync(f));
+                digest = Convert.ToHexString(await SHA256.HashDataAsync(f));
             // The digest is written only after the move. If the process stops in between, the .ipa
             // has no .sha256 file, CachedVerified returns null, and the app is downloaded again.
             File.Move(temporary, Cached(id), true);
-            await File.WriteAllTextAsync(Cached(id) + ".sha256", note);
+            await File.WriteAllTextAsync(Cached(id) + ".sha256", digest);
             return Cached(id);
         }
         finally { File.Delete(temporary); File.Delete(temporary + ".tmp"); }
